@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using CytaVex.Apps.MVVM.Services.Localization;
 using CytaVex.Apps.MVVM.Services.Logging;
-using CytaVex.Apps.MVVM.Services.Navigation.PageNavigation;
 using CytaVex.Apps.MVVM.ViewModels;
 using CytaVex.Apps.Views.Authorization;
 using CytaVex.Users;

@@ -200,6 +200,9 @@ public class LoginPageViewModel : ReactiveValidationObject
                     case DomainLoginStatus.UnknownExternalLogin:
                         IsUsernameNotFound = true;
                         break;
+                    case DomainLoginStatus.InvalidPassword:
+                        IsIncorrectPassword = true;
+                        break;
                     case DomainLoginStatus.LockedOut:
                         IsUserLockedOutError = true;
                         break;
@@ -368,5 +371,8 @@ public class LoginPageViewModel : ReactiveValidationObject
 
     private async Task _forgetPassword()
     {
+        RememberMe = false;
+        Password = string.Empty;
+        await RemoveCredentialsToAppSettings();
     }
 }

@@ -7,19 +7,9 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.ReactiveUI;
-using CytaVex.Apps.App;
-using CytaVex.Apps.Entities.Common;
-using CytaVex.Apps.Sdk.Abstractions;
-using CytaVex.Apps.Sdk.Models;
 using CytaVex.Apps.Services;
-using CytaVex.Apps.Services.Messaging;
-using CytaVex.Apps.ViewModels.Common;
 using CytaVex.Apps.ViewModels.Home;
-using NetSparkleUpdater;
-using NetSparkleUpdater.SignatureVerifiers;
-using NetSparkleUpdater.UI.Avalonia;
 using ReactiveUI;
-using static CytaVex.Apps.Constants;
 
 namespace CytaVex.Apps.Views.Home;
 

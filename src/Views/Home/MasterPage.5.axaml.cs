@@ -8,24 +8,10 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using Avalonia.Markup.Xaml.Animations;
-using Avalonia.Markup.Xaml.Animations.Easings;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using CytaVex.Apps.MVVM.Controls;
-using CytaVex.Apps.Messages.Domain;
-using CytaVex.Apps.Sdk;
-using CytaVex.Apps.Security;
-using CytaVex.Apps.Services.Job;
-using CytaVex.Apps.Services.UpgradeService;
-using CytaVex.Apps.State.SyncProcessor;
 using CytaVex.Apps.ViewModels.Home;
-using IxdavelData.Models;
-using NetSparkleUpdater;
-using NetSparkleUpdater.AssemblyAttributeReaders;
-using NetSparkleUpdater.Enums;
-using NetSparkleUpdater.SignatureVerifiers;
-using NetSparkleUpdater.UI.Avalonia;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Serilog;
@@ -38,7 +24,6 @@ public partial class MasterPage : ReactiveWindow<MasterPageViewModel>, IScreen
     #region Binding Properties
 
     [Reactive] public ToastManager MainToast { get; set; } = new();
-    public RoutingState Router { get; } = new();
 
     #endregion
 

@@ -11,6 +11,8 @@ using Avalonia.Media;
 using Avalonia.ReactiveUI;
 using CytaVex.Apps.Converters;
 using CytaVex.Apps.MVVM.Extensions;
+using CytaVex.Apps.MVVM.Services.Application;
+using CytaVex.Apps.MVVM.Services.Data;
 using CytaVex.Apps.Services;
 using CytaVex.Apps.ViewModels.Home;
 using ReactiveUI;
@@ -22,9 +24,21 @@ namespace CytaVex.Apps.Views.Home
     {
         private readonly ViewLocatorConverter _viewLocatorConverter = new ViewLocatorConverter();
 
-        public MasterPage()
+        /// <summary>Joins the code-built templates and parts to the named places of the XAML.</summary>
+        private void InitializeParts()
         {
-            AvaloniaXamlLoader.Load(this);
+            MenuList.ItemTemplate = new FuncDataTemplate<MenuEntry>((_, scope) => BuildMenuEntry(scope));
+            RecentList.ItemTemplate = CreateSidebarEntityTemplate();
+            PageHost.ContentTemplate = CreateLazyContentTemplate();
+            NotificationList.ItemTemplate = new FuncDataTemplate<NotificationItem>(
+                (_, _) => BuildNotificationItem(ApplicationServiceProvider.Services));
+            CategoryChips.ItemsPanel = new FuncTemplate<Panel?>(BuildHorizontalPanel);
+            AvatarHost.Content = BuildAvatar();
+            SlidingContentHost.Bind(ContentProperty, new Binding(nameof(SlidingContentService.SlidingContent))
+            {
+                Source = SlidingContentService.Instance,
+                Converter = _viewLocatorConverter
+            });
         }
 
         private FuncDataTemplate<SidebarEntityItem> CreateSidebarEntityTemplate()

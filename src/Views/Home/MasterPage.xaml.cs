@@ -26,6 +26,8 @@ namespace CytaVex.Apps.Views.Home
         public MasterPage()
         {
             InitializeComponent();
+            InitializeShell();
+            InitializeParts();
             Closing += (_, _) =>
             {
                 if (IsAppExitOnClose) Environment.Exit(0);
@@ -252,6 +254,7 @@ namespace CytaVex.Apps.Views.Home
             // The width is reset to 0 star, so the column's size is set by MinWidth: 58 when
             // collapsed, 180 when expanded.
             sidebarColumn.Width = new GridLength(0, GridUnitType.Star);
+            if (!collapsed) RestoreSidebarWidth();
         }
     }
 }

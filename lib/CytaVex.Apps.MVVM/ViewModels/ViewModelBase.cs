@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace CytaVex.Apps.MVVM.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}

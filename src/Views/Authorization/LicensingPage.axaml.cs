@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace CytaVex.Apps.Views.Authorization;
+
+public partial class LicensingPage : UserControl
+{
+    public LicensingPage()
+    {
+        InitializeComponent();
+    }
+}

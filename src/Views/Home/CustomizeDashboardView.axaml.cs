@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace CytaVex.Apps.Views.Home;
+
+public partial class CustomizeDashboardView : UserControl
+{
+    public CustomizeDashboardView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace CytaVex.Apps.Views.InformationSystem.Assets.Equipments.Devices;
+
+public partial class DevicesWidgetView : UserControl
+{
+    public DevicesWidgetView()
+    {
+        InitializeComponent();
+    }
+}

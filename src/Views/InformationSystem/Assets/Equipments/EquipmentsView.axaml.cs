@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace CytaVex.Apps.Views.InformationSystem.Assets.Equipments;
+
+public partial class EquipmentsView : UserControl
+{
+    public EquipmentsView()
+    {
+        InitializeComponent();
+    }
+}
