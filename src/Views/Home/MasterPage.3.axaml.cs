@@ -345,7 +345,7 @@ public partial class MasterPage : ReactiveWindow<MasterPageViewModel>, IScreen
     private static Binding WindowCommand(string commandName) =>
         new($"DataContext.{commandName}")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical }
         };
 
     /// <summary>

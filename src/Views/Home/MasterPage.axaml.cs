@@ -28,6 +28,12 @@ namespace CytaVex.Apps.Views.Home
         private void InitializeParts()
         {
             MenuList.ItemTemplate = new FuncDataTemplate<MenuEntry>((_, scope) => BuildMenuEntry(scope));
+            // a tap on a page row selects it, which navigates there
+            MenuList.AddHandler(TappedEvent, (_, e) =>
+            {
+                if ((e.Source as Control)?.DataContext is MenuEntry { IsCategoryHeader: false } entry)
+                    ViewModel!.SelectedMenuEntry = entry;
+            });
             RecentList.ItemTemplate = CreateSidebarEntityTemplate();
             PageHost.ContentTemplate = CreateLazyContentTemplate();
             NotificationList.ItemTemplate = new FuncDataTemplate<NotificationItem>(
