@@ -1,6 +1,7 @@
 using System;
 using System.Reactive.Linq;
 using CytaVex.Apps.MVVM.Services.Application;
+using CytaVex.Apps.MVVM.Services.Logging;
 using CytaVex.Apps.MVVM.ViewModels;
 using CytaVex.Apps.ViewModels.Authorization;
 using ReactiveUI;
@@ -26,8 +27,16 @@ public class InitialWindowViewModel : ViewModelBase
         this.WhenAnyValue(x => x.IsLoadLogin).Where(shown => shown).Take(1).Subscribe(async _ =>
         {
             var loginResult = await LoginPageViewModel.CheckRememberedCredentials();
-            if (loginResult != null)
-                await LoginPageViewModel.LoadMasterPage(loginResult);
+            try
+            {
+                if (loginResult != null)
+                    await LoginPageViewModel.LoadMasterPage(loginResult);
+            }
+            catch (Exception ex)
+            {
+                // the login page stays, as after a failed sign-in
+                AppLog.Error(ex, "Remembered sign-in could not open the main window");
+            }
         });
         IsLoadLicense = true;
         LicensingPageVm = (LicensingPageViewModel)ApplicationServiceProvider.CreateInstance(typeof(LicensingPageViewModel), this);
