@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using CytaVex.Apps.MVVM.ViewModels;
 using CytaVex.Company.Services;
 using CytaVex.Equipments;
@@ -11,11 +12,14 @@ public class EquipmentCountWidgetViewModel : ViewModelBase
 {
     public EquipmentCountWidgetViewModel(IEquipmentAppService equipment, ICompanyContextService company)
     {
-        equipment.GetAllAsync(company.CurrentCompanyId ?? 0).ContinueWith(t =>
-        {
-            Count = t.Result.Count;
-            Summary = string.Join(", ", t.Result.GroupBy(e => e.Kind).Select(g => $"{g.Count()} {g.Key}"));
-        });
+        _ = LoadAsync(equipment, company.CurrentCompanyId ?? 0);
+    }
+
+    private async Task LoadAsync(IEquipmentAppService equipment, long companyId)
+    {
+        var all = await equipment.GetAllAsync(companyId);
+        Count = all.Count;
+        Summary = string.Join(", ", all.GroupBy(e => e.Kind).Select(g => $"{g.Count()} {g.Key}"));
     }
 
     [Reactive] public int Count { get; set; }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using CytaVex.Apps.MVVM.Services.Data;
 using CytaVex.Apps.MVVM.ViewModels;
 using CytaVex.Company.Services;
@@ -17,9 +18,11 @@ public class DevicesWidgetViewModel : ViewModelBase, IConditionalWidget
     public DevicesWidgetViewModel(IEquipmentAppService equipment, ICompanyContextService company)
     {
         if (!IsAvailable) return;
-        equipment.GetAllAsync(company.CurrentCompanyId ?? 0).ContinueWith(t =>
-            Devices = [.. t.Result.Where(e => e.Kind == "Device").Select(e => e.Name)]);
+        _ = LoadAsync(equipment, company.CurrentCompanyId ?? 0);
     }
+
+    private async Task LoadAsync(IEquipmentAppService equipment, long companyId) =>
+        Devices = [.. (await equipment.GetAllAsync(companyId)).Where(e => e.Kind == "Device").Select(e => e.Name)];
 
     public bool IsAvailable => ApplicationLocalDataProvider.Permissions?.Contains(Permission) == true;
 
