@@ -35,7 +35,7 @@ public static class AutoBackupScheduler
             foreach (var old in Directory.GetFiles(folder).OrderByDescending(f => f).Skip(KeptBackups))
                 File.Delete(old);
         }
-        catch (IOException ex)
+        catch (Exception ex)
         {
             AppLog.Error(ex, "Auto backup failed");
         }

@@ -24,13 +24,19 @@ namespace CytaVex.Apps.Tests;
 
 public class ShellTests
 {
+    private static async Task<MasterPage> SignInAsync()
+    {
+        await TestSession.SignIn("admin", "Admin#2026");
+        return (MasterPage)TestSession.Lifetime.MainWindow!;
+    }
+
     private static T Find<T>(MasterPage window, string name) where T : Control => window.FindControl<T>(name)!;
 
     [AvaloniaFact]
     public async Task ChromeMaximizesWithATooltipThatFollowsTheLanguage()
     {
         TestSession.Start();
-        var window = await TestSession.SignInAsync();
+        var window = await SignInAsync();
         var maximize = window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "☐");
 
         maximize.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -49,7 +55,7 @@ public class ShellTests
     public async Task ActivationAppliesThePreferredLanguageAndShowsTheDashboard()
     {
         TestSession.Start();
-        var window = await TestSession.SignInAsync();
+        var window = await SignInAsync();
 
         Assert.Equal("de-LU", LanguageLocalizer.Instance.Language);
         Assert.Equal("de-LU", CultureInfo.CurrentUICulture.Name);
@@ -68,7 +74,7 @@ public class ShellTests
     public async Task MenuFoldsNavigatesBadgesAndPins()
     {
         TestSession.Start();
-        var vm = (await TestSession.SignInAsync()).ViewModel!;
+        var vm = (await SignInAsync()).ViewModel!;
         var header = vm.MenuEntries.First(e => e.IsCategoryHeader);
         var equipments = vm.MenuEntries.Single(e => e.Text == "Equipments");
 
@@ -80,7 +86,7 @@ public class ShellTests
         Assert.Contains(equipments, vm.VisibleMenuEntries);
 
         vm.SelectedMenuEntry = equipments;
-        await TestSession.WaitFor(() => vm.CurrentPage is EquipmentsViewModel);
+        Assert.True(await TestSession.Until(() => vm.CurrentPage is EquipmentsViewModel));
         Assert.True(equipments.IsSelected);
 
         await vm.PinPageCommand.Execute(equipments);
@@ -92,7 +98,7 @@ public class ShellTests
     {
         TestSession.Start();
         AppSettingsManager.Instance.Settings.SidebarWidth = 300;
-        var window = await TestSession.SignInAsync();
+        var window = await SignInAsync();
         var column = Find<Grid>(window, "ShellGrid").ColumnDefinitions[0];
         Assert.Equal(300, column.Width.Value);
 
@@ -114,7 +120,7 @@ public class ShellTests
     public async Task PinnedAndRecentItemsOpenMoveAndSurviveARestart()
     {
         TestSession.Start();
-        var vm = (await TestSession.SignInAsync()).ViewModel!;
+        var vm = (await SignInAsync()).ViewModel!;
         var page = new SidebarEntityItem("Equipments", "Page", typeof(EquipmentsViewModel).FullName!);
         var item = new SidebarEntityItem("Forklift FL-20", "Equipment", typeof(EquipmentsViewModel).FullName!, 1);
         vm.AddRecent(item);
@@ -129,7 +135,7 @@ public class ShellTests
 
         await vm.OpenSidebarEntityCommand.Execute(item);
         var equipments = Assert.IsType<EquipmentsViewModel>(vm.CurrentPage);
-        await equipments.InitializeAsync();
+        Assert.True(await TestSession.Until(() => equipments.IsLoaded));
         Assert.Equal(1, equipments.SelectedEquipment!.Id);
 
         await vm.RemoveRecentCommand.Execute(item);
@@ -143,11 +149,11 @@ public class ShellTests
     public async Task ShortcutsOpenPagesSearchAndTheAssistantAndEscapeClosesThePanel()
     {
         TestSession.Start();
-        var window = await TestSession.SignInAsync();
+        var window = await SignInAsync();
         var vm = window.ViewModel!;
 
         window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Meta);
-        await TestSession.WaitFor(() => vm.CurrentPage is EquipmentsViewModel);
+        Assert.True(await TestSession.Until(() => vm.CurrentPage is EquipmentsViewModel));
         window.KeyPressQwerty(PhysicalKey.Digit9, RawInputModifiers.Control);
         Assert.IsType<EquipmentsViewModel>(vm.CurrentPage);
 
@@ -167,14 +173,14 @@ public class ShellTests
     public async Task SearchBoxOpensOnTypingAndEscapeOrAnEmptyCloseResetsIt()
     {
         TestSession.Start();
-        var window = await TestSession.SignInAsync();
+        var window = await SignInAsync();
         var search = Find<TextBox>(window, "SearchTextBox");
         var flyout = FlyoutBase.GetAttachedFlyout(search)!;
         search.Focus();
 
         window.KeyTextInput("fork");
         Assert.True(flyout.IsOpen);
-        await TestSession.WaitFor(() => window.ViewModel!.SearchVm.FilteredSearchResults.Count == 1);
+        Assert.True(await TestSession.Until(() => window.ViewModel!.SearchVm.FilteredSearchResults.Count == 1));
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.False(flyout.IsOpen);
         Assert.True(Find<Border>(window, "FocusHelper").IsFocused);
@@ -191,7 +197,7 @@ public class ShellTests
     public async Task NotificationsOpenWhereTheyPointAndMarkReadUpdatesTheBadge()
     {
         TestSession.Start();
-        var window = await TestSession.SignInAsync();
+        var window = await SignInAsync();
         var vm = window.ViewModel!;
         var equipments = vm.MenuEntries.Single(e => e.Text == "Equipments");
         var unread = vm.Notifications.Where(n => n.IsUnread && n.IsOpenable).ToList();

@@ -271,7 +271,11 @@ namespace CytaVex.Apps.ViewModels.Home
 
 			// Falls back to All when the new results no longer contain the selected category.
 			if (SelectedFilter is not null && Categories.All((SearchCategoryChip c) => c.Key != SelectedFilter))
+			{
 				DefaultToAllFilter();
+				// the results were filtered by the vanished category; show them all, as the All chip says
+				SetFilteredSearch();
+			}
 		}
 
 		private void SetFilteredSearch()
