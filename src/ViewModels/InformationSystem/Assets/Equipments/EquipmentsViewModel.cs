@@ -41,6 +41,7 @@ public class EquipmentsViewModel : ViewModelBase, IRoutableViewModel, ILazyLoade
 
     public async Task InitializeAsync()
     {
+        Items.Clear();
         foreach (var item in await _equipment.GetAllAsync(_company.CurrentCompanyId ?? 0))
             Items.Add(item);
         IsLoaded = true;
