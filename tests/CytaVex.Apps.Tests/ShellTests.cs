@@ -49,6 +49,7 @@ public class ShellTests
         Assert.Equal("Restaurer", window.MaximizeToolTip);
         maximize.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(WindowState.Normal, window.WindowState);
+        LanguageLocalizer.Instance.Language = "en";
     }
 
     [AvaloniaFact]
