@@ -23,7 +23,7 @@ public static class AutoBackupScheduler
         _timer = new Timer(_ => BackUp(), null, TimeSpan.Zero, Interval);
     }
 
-    public static void BackUp()
+    private static void BackUp()
     {
         try
         {

@@ -15,11 +15,11 @@ public static class AppBootstrapper
 
     public static ModuleCatalog Modules { get; } = new();
 
-    /// <summary>Builds the container anew; the backend's seed is read from <paramref name="seedPath"/> or beside the program.</summary>
-    public static void Configure(string? seedPath = null)
+    /// <summary>Builds the container anew, with a backend freshly read from its seed beside the program.</summary>
+    public static void Configure()
     {
         var services = new ServiceCollection();
-        services.AddInProcessBackend(seedPath);
+        services.AddInProcessBackend();
         services.AddSingleton<ICryptlexService>(new CryptlexService(LicenseProductId));
         Modules.MenuContributions.Clear();
         Modules.DashboardContributions.Clear();

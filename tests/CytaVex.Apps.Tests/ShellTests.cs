@@ -43,6 +43,8 @@ public class ShellTests
         Assert.Equal(WindowState.Maximized, window.WindowState);
         Assert.Equal("Restore down", window.MaximizeToolTip);
 
+        // activation applies the preferred language; the test's own language comes after it
+        Assert.True(await TestSession.Until(() => LanguageLocalizer.Instance.Language == "de-LU"));
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location)!, "Strings", "fr.json"),
             "{\"RestoreDown\": \"Restaurer\"}");
         LanguageLocalizer.Instance.Language = "fr";
@@ -58,7 +60,7 @@ public class ShellTests
         TestSession.Start();
         var window = await SignInAsync();
 
-        Assert.Equal("de-LU", LanguageLocalizer.Instance.Language);
+        Assert.True(await TestSession.Until(() => LanguageLocalizer.Instance.Language == "de-LU"));
         Assert.Equal("de-LU", CultureInfo.CurrentUICulture.Name);
         Assert.IsType<DashboardViewModel>(window.ViewModel!.CurrentPage);
         Assert.NotNull(Find<ContentControl>(window, "PageHost").GetVisualDescendants().OfType<LazyLoadingPanel>()

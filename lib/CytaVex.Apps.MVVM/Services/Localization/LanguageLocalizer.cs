@@ -34,7 +34,7 @@ public sealed class LanguageLocalizer : ReactiveObject
     }
 
     /// <summary>The text for <paramref name="key"/>, or the key itself when no file holds it.</summary>
-    public string this[string key] => key != null && _strings.TryGetValue(key, out var text) ? text : key ?? string.Empty;
+    public string this[string key] => _strings.TryGetValue(key, out var text) ? text : key;
 
     /// <summary>The merged strings of a language, cached after the first read.</summary>
     public Dictionary<string, string> Load(string language)
