@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
@@ -104,11 +105,22 @@ public class ShellTests
         var window = await SignInAsync();
         var column = Find<Grid>(window, "ShellGrid").ColumnDefinitions[0];
         Assert.Equal(300, column.Width.Value);
+        window.ViewModel!.AddRecent(new SidebarEntityItem("Forklift FL-20", "Equipment", typeof(EquipmentsViewModel).FullName!, 1));
+        Dispatcher.UIThread.RunJobs();
+        var recent = Find<ItemsControl>(window, "RecentList").GetVisualDescendants().OfType<Button>().First();
+        Assert.True(recent.TranslatePoint(default, window)!.Value.X < 20); // on the left, not centred in the wide sidebar
 
         window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Dispatcher.UIThread.RunJobs();
         Assert.True(window.ViewModel!.IsSidebarCollapsed);
         Assert.Equal(58, column.ActualWidth);
+        // the rail shows icons and badges: no caption, header, title or name is left to clip
+        var sidebar = Find<Grid>(window, "ShellGrid").Children[0];
+        Assert.All(sidebar.GetVisualDescendants().OfType<TextBlock>()
+                .Where(t => t.IsEffectivelyVisible && t.GetVisualAncestors().All(a => a.Opacity > 0)),
+            t => Assert.Contains("RailBadgeText", t.Classes));
+        var icon = recent.GetVisualDescendants().OfType<Viewbox>().First();
+        Assert.InRange(icon.TranslatePoint(default, window)!.Value.X, 0, 58 - icon.Bounds.Width);
         window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(300, column.ActualWidth);
@@ -146,6 +158,8 @@ public class ShellTests
         await vm.PinSidebarEntityCommand.Execute(page);
         var restarted = (MasterPageViewModel)ApplicationServiceProvider.CreateInstance(typeof(MasterPageViewModel));
         Assert.Equal([item], restarted.PinnedItems);
+        // a start keeps them under the user's app-data folder, made if missing, never in the working folder
+        Assert.True(Path.IsPathRooted(AppSettingsManager.DefaultPath));
     }
 
     [AvaloniaFact]

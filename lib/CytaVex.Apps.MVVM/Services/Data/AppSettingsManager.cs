@@ -25,7 +25,8 @@ public sealed class AppSettings
 public sealed class AppSettingsManager
 {
     public static string DefaultPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CytaVex", "appsettings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "CytaVex", "appsettings.json");
 
     public static AppSettingsManager Instance { get; private set; } = new(DefaultPath);
 

@@ -8,7 +8,8 @@ namespace CytaVex.Apps.MVVM.Services.Logging;
 public static class AppLog
 {
     private static ILogger _logger = new LoggerConfiguration().WriteTo.File(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CytaVex", "logs", "app-.log"),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "CytaVex", "logs", "app-.log"),
         rollingInterval: RollingInterval.Day).CreateLogger();
 
     public static void Error(Exception exception, string template, params object?[] args) =>
