@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CytaVex.Apps.MVVM.Services.Data;
 using Serilog;
 
 namespace CytaVex.Apps.MVVM.Services.Logging;
@@ -8,8 +9,7 @@ namespace CytaVex.Apps.MVVM.Services.Logging;
 public static class AppLog
 {
     private static ILogger _logger = new LoggerConfiguration().WriteTo.File(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
-            "CytaVex", "logs", "app-.log"),
+            Path.GetDirectoryName(AppSettingsManager.DefaultPath)!, "logs", "app-.log"),
         rollingInterval: RollingInterval.Day).CreateLogger();
 
     public static void Error(Exception exception, string template, params object?[] args) =>
