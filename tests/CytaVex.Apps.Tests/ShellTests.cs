@@ -72,6 +72,13 @@ public class ShellTests
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.GetVisualDescendants().OfType<ProgressBar>(), p => p.IsEffectivelyVisible);
         ServiceNotifications.Instance.RaiseIsBusyWithTask(false);
+        Assert.Same(window.Router, window.Router);
+
+        // a language the user already prefers is kept, not replaced by the default
+        var english = (MasterPageViewModel)ApplicationServiceProvider.CreateInstance(typeof(MasterPageViewModel));
+        english.PreferredUiLanguage = "en";
+        new MasterPage { DataContext = english, IsAppExitOnClose = false }.Show();
+        Assert.True(await TestSession.Until(() => LanguageLocalizer.Instance.Language == "en"));
     }
 
     [AvaloniaFact]

@@ -14,6 +14,7 @@ using CytaVex.Apps.Models;
 using CytaVex.Apps.MVVM.Services.Application;
 using CytaVex.Apps.MVVM.Services.Data;
 using CytaVex.Apps.MVVM.Services.Localization;
+using CytaVex.Apps.MVVM.Services.Logging;
 using CytaVex.Apps.MVVM.ViewModels;
 using CytaVex.Apps.Startup;
 using CytaVex.Apps.ViewModels;
@@ -331,12 +332,19 @@ namespace CytaVex.Apps.ViewModels.Home
 			// the awaits.
 			string term = SearchText!;
 			var results = new List<SearchItemModel>();
-			// Providers run one after another; if one throws, _otherSearchItems keeps the previous
-			// term's results.
+			// Providers run one after another; one that throws is logged and skipped, so the
+			// others' results for this term still show.
 			foreach (ISearchProvider provider in _searchProviders)
 			{
-				IReadOnlyList<SearchEntry> found = await provider.SearchAsync(term);
-				results.AddRange(found.Select(ToSearchItem));
+				try
+				{
+					IReadOnlyList<SearchEntry> found = await provider.SearchAsync(term);
+					results.AddRange(found.Select(ToSearchItem));
+				}
+				catch (Exception ex)
+				{
+					AppLog.Error(ex, "Search provider failed for {Term}", term);
+				}
 			}
 
 			_otherSearchItems = new ObservableCollection<SearchItemModel>(results);

@@ -125,10 +125,9 @@ namespace CytaVex.Apps.Views.Home
         }
 
         /// <summary>
-        /// A new RoutingState is created on every read, so callers never share navigation state
-        /// through this property.
+        /// One RoutingState for the window's life, so every caller shares its navigation state.
         /// </summary>
-        public RoutingState Router => new();
+        public RoutingState Router { get; } = new();
 
         public bool IsAppExitOnClose { get; set; } = true;
 

@@ -37,7 +37,7 @@ namespace CytaVex.Apps.Views.Home
             {
                 if (this.DataContext is MasterPageViewModel vm)
                 {
-                    vm.PreferredUiLanguage = "de-LU";
+                    vm.PreferredUiLanguage ??= "de-LU";
                     vm.InitializeAsync();
 
                     if (vm.PreferredUiLanguage == "sys" || string.IsNullOrEmpty(vm.PreferredUiLanguage))
