@@ -23,7 +23,7 @@ using CytaVex.Apps.ViewModels.InformationSystem.Assets.Equipments;
 using CytaVex.Apps.ViewModels.InformationSystem.Assets.Equipments.Devices;
 using CytaVex.Modularity;
 using ReactiveUI;
-using FodyHelpers = ReactiveUI.Fody.Helpers;
+using ReactiveUI.Fody.Helpers;
 
 namespace CytaVex.Apps.ViewModels.Home
 {
@@ -31,7 +31,7 @@ namespace CytaVex.Apps.ViewModels.Home
 	/// Global search over page entries built once at construction plus per-term results from the
 	/// search providers, narrowed by a category chip.
 	/// </summary>
-	public class SearchViewModel : CytaVex.Apps.MVVM.ViewModels.ViewModelBase
+	public class SearchViewModel : ViewModelBase
 	{
 		/// <summary>
 		/// Lets search entries navigate through the master page; Host exposes that master page view
@@ -62,46 +62,46 @@ namespace CytaVex.Apps.ViewModels.Home
 		private readonly IReadOnlyList<ISearchProvider> _searchProviders;
 		private readonly ISearchNavigation _navigation;
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public bool IsThereSearchText { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public bool IsSearchHasValue { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public bool IsSearching { get; set; }
 
 		public MasterPageViewModel MasterPageVm { get; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public string? SearchText { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public ObservableCollection<SearchItemModel> TotalSearchResults { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public ObservableCollection<SearchItemModel> FilteredSearchResults { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public ReactiveCommand<SearchItemModel, Unit> SearchResultClickedCommand { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public ReactiveCommand<string?, Unit> FilterByModuleCommand { get; set; }
 
 		private ObservableCollection<SearchItemModel> _basicSearchItems { get; set; }
 
 		private ObservableCollection<SearchItemModel> _otherSearchItems { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public ObservableCollection<SearchCategoryChip> Categories { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public bool AllFilterSelected { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public bool IsShowingFromFilter { get; set; }
 
-		[FodyHelpers.Reactive]
+		[Reactive]
 		public string? SelectedFilter { get; set; }
 
 		public SearchViewModel(MasterPageViewModel masterVm)
@@ -109,7 +109,7 @@ namespace CytaVex.Apps.ViewModels.Home
 			Categories = new ObservableCollection<SearchCategoryChip>();
 			MasterPageVm = masterVm;
 			_navigation = new SearchNavigation(masterVm);
-			_searchProviders = CytaVex.Apps.MVVM.Services.Application.ApplicationServiceProvider.ResolveService<IEnumerable<ISearchProvider>>().ToList();
+			_searchProviders = ApplicationServiceProvider.ResolveService<IEnumerable<ISearchProvider>>().ToList();
 			FilteredSearchResults = new ObservableCollection<SearchItemModel>();
 			TotalSearchResults = new ObservableCollection<SearchItemModel>();
 
@@ -118,12 +118,12 @@ namespace CytaVex.Apps.ViewModels.Home
 			IsSearching = false;
 			DefaultToAllFilter();
 
-			SearchResultClickedCommand = ReactiveCommand.CreateFromTask(async delegate (SearchItemModel selectedSearchItemModel)
+			SearchResultClickedCommand = ReactiveCommand.CreateFromTask(async (SearchItemModel selectedSearchItemModel) =>
 			{
 				// Empties the search text before the action runs; the throttled handler later sees
 				// the empty text and clears results again.
 				ClearSearchStuff();
-				CytaVex.Apps.MVVM.Services.Data.ServiceNotifications.Instance.RaiseIsBusyWithTask(arg: true);
+				ServiceNotifications.Instance.RaiseIsBusyWithTask(isBusy: true);
 				try
 				{
 					await selectedSearchItemModel.SearchItemAction(selectedSearchItemModel);
@@ -131,11 +131,11 @@ namespace CytaVex.Apps.ViewModels.Home
 				finally
 				{
 					// Runs in finally so a throwing action still turns the busy indicator off.
-					CytaVex.Apps.MVVM.Services.Data.ServiceNotifications.Instance.RaiseIsBusyWithTask(arg: false);
+					ServiceNotifications.Instance.RaiseIsBusyWithTask(isBusy: false);
 				}
 			});
 
-			FilterByModuleCommand = ReactiveCommand.CreateFromTask(async delegate (string? selectedModule)
+			FilterByModuleCommand = ReactiveCommand.CreateFromTask(async (string? selectedModule) =>
 			{
 				await FilterByModule(selectedModule);
 			});
@@ -146,22 +146,22 @@ namespace CytaVex.Apps.ViewModels.Home
 
 			// Not throttled, so IsSearching turns on at the first keystroke while the search
 			// itself waits for a pause.
-			this.WhenAnyValue((Expression<Func<SearchViewModel, string?>>)((SearchViewModel x) => x.SearchText)).Subscribe(delegate
+			this.WhenAnyValue(x => x.SearchText).Subscribe(_ =>
 			{
 				IsThereSearchText = !string.IsNullOrEmpty(SearchText);
 				IsSearching = !string.IsNullOrEmpty(SearchText);
 			});
 			// Empty text still passes WhereNotNull and clears results. Throttle emits after 500 ms
 			// without change on a timer thread, hence ObserveOn before touching bound state.
-			this.WhenAnyValue((Expression<Func<SearchViewModel, string?>>)((SearchViewModel x) => x.SearchText)).WhereNotNull().Throttle(TimeSpan.FromMilliseconds(500.0))
+			this.WhenAnyValue(x => x.SearchText).WhereNotNull().Throttle(TimeSpan.FromMilliseconds(500.0))
 				.ObserveOn(RxApp.MainThreadScheduler)
-				.Subscribe(async delegate
+				.Subscribe(async _ =>
 				{
 					await HandleSearchText();
 				});
 			// Only catches reassignment of the collection; Clear() calls elsewhere set
 			// IsSearchHasValue themselves.
-			this.WhenAnyValue((Expression<Func<SearchViewModel, ObservableCollection<SearchItemModel>>>)((SearchViewModel x) => x.FilteredSearchResults)).Subscribe(delegate
+			this.WhenAnyValue(x => x.FilteredSearchResults).Subscribe(_ =>
 			{
 				IsSearchHasValue = FilteredSearchResults.Count > 0;
 			});
@@ -176,7 +176,7 @@ namespace CytaVex.Apps.ViewModels.Home
 			// "All" is the sentinel for no module restriction.
 			string? chosen = selectedModule == "All" ? null : selectedModule;
 			// Categories is built from a live result set; the chosen module may have vanished.
-			SelectedFilter = chosen is not null && Categories.Any((SearchCategoryChip c) => c.Key == chosen)
+			SelectedFilter = chosen is not null && Categories.Any(c => c.Key == chosen)
 				? chosen
 				: null;
 
@@ -234,7 +234,7 @@ namespace CytaVex.Apps.ViewModels.Home
 				await GenerateOtherSearchItems();
 				// Only page entries are matched against the term here; provider results are taken
 				// as returned. Example: "Home Page" matches "home" in any case.
-				TotalSearchResults = new ObservableCollection<SearchItemModel>(_basicSearchItems.Where((SearchItemModel x) => (x.PagePrefix + x.PageName).Contains(SearchText, StringComparison.CurrentCultureIgnoreCase)).Concat(_otherSearchItems));
+				TotalSearchResults = new ObservableCollection<SearchItemModel>(_basicSearchItems.Where(x => (x.PagePrefix + x.PageName).Contains(SearchText, StringComparison.CurrentCultureIgnoreCase)).Concat(_otherSearchItems));
 				SetFilteredSearch();
 				RebuildCategories();
 			}
@@ -271,7 +271,7 @@ namespace CytaVex.Apps.ViewModels.Home
 				SearchCategoryChip.From(from r in TotalSearchResults select r.Category, SelectedFilter));
 
 			// Falls back to All when the new results no longer contain the selected category.
-			if (SelectedFilter is not null && Categories.All((SearchCategoryChip c) => c.Key != SelectedFilter))
+			if (SelectedFilter is not null && Categories.All(c => c.Key != SelectedFilter))
 			{
 				DefaultToAllFilter();
 				// the results were filtered by the vanished category; show them all, as the All chip says
@@ -282,7 +282,7 @@ namespace CytaVex.Apps.ViewModels.Home
 		private void SetFilteredSearch()
 		{
 			if (SelectedFilter is not null)
-				FilteredSearchResults = new ObservableCollection<SearchItemModel>(TotalSearchResults.Where((SearchItemModel s) => s.Category == SelectedFilter));
+				FilteredSearchResults = new ObservableCollection<SearchItemModel>(TotalSearchResults.Where(s => s.Category == SelectedFilter));
 			else
 				FilteredSearchResults = new ObservableCollection<SearchItemModel>(TotalSearchResults);
 		}

@@ -15,5 +15,5 @@ public sealed class ServiceNotifications : ReactiveObject
         private set => this.RaiseAndSetIfChanged(ref _isBusy, value);
     }
 
-    public void RaiseIsBusyWithTask(bool arg) => IsBusy = arg;
+    public void RaiseIsBusyWithTask(bool isBusy) => IsBusy = isBusy;
 }
