@@ -70,10 +70,10 @@ public class ForcedPasswordChangeViewModel : ViewModelBase
 			return;
 		}
 
-		PasswordVerdict password = PasswordPolicy.Check(NewPassword, UserName, false);
-		if (password != PasswordVerdict.Ok)
+		PasswordVerdict verdict = PasswordPolicy.Check(NewPassword, UserName, false);
+		if (verdict != PasswordVerdict.Ok)
 		{
-			Fail(PasswordPolicy.MessageKey(password));
+			Fail(PasswordPolicy.MessageKey(verdict));
 			return;
 		}
 
@@ -88,7 +88,7 @@ public class ForcedPasswordChangeViewModel : ViewModelBase
 		catch (Exception ex)
 		{
 			// Logs the user name only, never a password.
-			AppLog.Error(ex, "First-use password change for {User}", new object[] { UserName });
+			AppLog.Error(ex, "First-use password change for {User}", UserName);
 			Fail(ex.Message);
 		}
 	}
