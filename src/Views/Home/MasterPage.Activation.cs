@@ -57,7 +57,7 @@ namespace CytaVex.Apps.Views.Home
             });
         }
 
-        private void UpdateNotesListView(object? sender, Avalonia.AvaloniaPropertyChangedEventArgs e)
+        private void UpdateNotesListView(object? sender, AvaloniaPropertyChangedEventArgs e)
         {
             
         }

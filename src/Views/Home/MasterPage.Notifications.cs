@@ -20,7 +20,7 @@ public partial class MasterPage : ReactiveWindow<MasterPageViewModel>, IScreen
         var itemButton = new Button();
         itemButton.Classes.Add("NoPadding");
         itemButton.Classes.Add("HasNoScale");
-        itemButton.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+        itemButton.Background = Brushes.Transparent;
         itemButton.BorderThickness = new Thickness(0);
         itemButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         itemButton.HorizontalContentAlignment = HorizontalAlignment.Stretch;
@@ -90,7 +90,7 @@ public partial class MasterPage : ReactiveWindow<MasterPageViewModel>, IScreen
         Grid.SetColumn(markReadButton, 3);
         markReadButton.Classes.Add("SmallScale");
         markReadButton.Classes.Add("NoPadding");
-        markReadButton.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+        markReadButton.Background = Brushes.Transparent;
         markReadButton.VerticalAlignment = VerticalAlignment.Center;
         SetStaticResource(markReadButton, Layoutable.MarginProperty, "GapDefaultLeft");
         markReadButton.Bind(Visual.IsVisibleProperty, new Binding("IsUnread"));

@@ -136,7 +136,7 @@ namespace CytaVex.Apps.Views.Home
             BeginMoveDrag(e);
         }
 
-        private void CloseWindow(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        private void CloseWindow(object sender, RoutedEventArgs e)
         {
             Close();
         }
@@ -155,7 +155,7 @@ namespace CytaVex.Apps.Views.Home
             private set => SetAndRaise(MaximizeToolTipProperty, ref _maximizeToolTip, value);
         }
 
-        protected override void OnPropertyChanged(Avalonia.AvaloniaPropertyChangedEventArgs change)
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);
             if (change.Property == WindowStateProperty)
@@ -170,12 +170,12 @@ namespace CytaVex.Apps.Views.Home
             MaximizeToolTip = LanguageLocalizer.Instance[IsWindowMaximized ? "RestoreDown" : "Maximize"];
         }
 
-        private void ToggleMaximizeWindow(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        private void ToggleMaximizeWindow(object? sender, RoutedEventArgs e)
         {
             WindowState = IsWindowMaximized ? WindowState.Normal : WindowState.Maximized;
         }
 
-        private void MinimizeWindow(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        private void MinimizeWindow(object? sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;
         }
