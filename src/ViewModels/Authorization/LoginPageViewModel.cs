@@ -66,11 +66,11 @@ public class LoginPageViewModel : ReactiveValidationObject
         LoginCommand = ReactiveCommand.CreateFromTask(async _ =>
         {
             IsBusy = true;
-            await _login();
+            await LoginAsync();
             IsBusy = false;
         });
 
-        ForgetPasswordCommand = ReactiveCommand.CreateFromTask(_forgetPassword);
+        ForgetPasswordCommand = ReactiveCommand.CreateFromTask(ForgetPasswordAsync);
 
         this.ValidationRule(vm => vm.Username,
             username => _isOnStart || !string.IsNullOrEmpty(username), "Username is required");
@@ -145,7 +145,7 @@ public class LoginPageViewModel : ReactiveValidationObject
         await AppSettingsManager.Instance!.SaveSettings();
     }
 
-    private async Task RemoveCredentialsToAppSettings()
+    private async Task RemoveCredentialsFromAppSettings()
     {
         if (AppSettingsManager.Instance!.Settings.RememberMe == false &&
             string.IsNullOrEmpty(AppSettingsManager.Instance!.Settings.Username) &&
@@ -158,7 +158,7 @@ public class LoginPageViewModel : ReactiveValidationObject
         await AppSettingsManager.Instance!.SaveSettings();
     }
 
-    private async Task _login()
+    private async Task LoginAsync()
     {
         IsUnknownError = false;
         IsUserLockedOutError = false;
@@ -216,7 +216,7 @@ public class LoginPageViewModel : ReactiveValidationObject
             await LoginHelper.SetUserIntoSessionAsync(loginResult);
 
             if (RememberMe) await AddCredentialsToAppSettings();
-            else await RemoveCredentialsToAppSettings();
+            else await RemoveCredentialsFromAppSettings();
 
             // Resolving the user's company, role and permissions opens the session; that must not read
             // as a failed sign-in — the credentials were already accepted above.
@@ -369,10 +369,10 @@ public class LoginPageViewModel : ReactiveValidationObject
         }
     }
 
-    private async Task _forgetPassword()
+    private async Task ForgetPasswordAsync()
     {
         RememberMe = false;
         Password = string.Empty;
-        await RemoveCredentialsToAppSettings();
+        await RemoveCredentialsFromAppSettings();
     }
 }
