@@ -287,7 +287,7 @@ namespace CytaVex.Apps.ViewModels.Home
 				FilteredSearchResults = new ObservableCollection<SearchItemModel>(TotalSearchResults);
 		}
 
-		private async Task NavigateToTheMainPage(SearchItemModel searchItemModel)
+		private async Task NavigateToEntryPage(SearchItemModel searchItemModel)
 		{
 			// Entries without a page type do nothing when clicked.
 			if (searchItemModel.PageViewModelType is not null)
@@ -298,7 +298,7 @@ namespace CytaVex.Apps.ViewModels.Home
 
 		private void InitialProcessingOfSearchItems()
 		{
-			_basicSearchItems.Add(new SearchItemModel("Home Page", "Pages", NavigateToTheMainPage)
+			_basicSearchItems.Add(new SearchItemModel("Home Page", "Pages", NavigateToEntryPage)
 			{
 				PageViewModelType = typeof(DashboardViewModel)
 			});
@@ -311,7 +311,7 @@ namespace CytaVex.Apps.ViewModels.Home
 					continue;
 				}
 
-				_basicSearchItems.Add(new SearchItemModel(contribution.Text + " Page", "Pages", NavigateToTheMainPage)
+				_basicSearchItems.Add(new SearchItemModel(contribution.Text + " Page", "Pages", NavigateToEntryPage)
 				{
 					PageViewModelType = contribution.PageViewModelType
 				});
